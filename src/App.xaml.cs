@@ -12,6 +12,7 @@ using SharpRaven;
 using SharpRaven.Data;
 
 using File = System.IO.File;
+using Localization = BelsaRen.Common.Localization;
 
 namespace BelsaRen
 {

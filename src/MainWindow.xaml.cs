@@ -23,6 +23,7 @@ using Application = System.Windows.Application;
 using File = System.IO.File;
 using Forms = System.Windows.Forms;
 using Image = System.Windows.Controls.Image;
+using Localization = BelsaRen.Common.Localization;
 using Path = System.IO.Path;
 using ProgressBar = System.Windows.Controls.ProgressBar;
 
