@@ -26,10 +26,10 @@ namespace BelsaRen
         /// </summary>
         private static readonly ILog Log = LogManager.GetLogger(typeof(Application));
         /// <summary>
-        /// Mutex name source: the GUID of the runtime Assembly type, not of this program's
-        /// assembly, so every program built this way gets the same mutex name.
+        /// Mutex name source: the GUID of this program's App type, made from its name and
+        /// assembly, so only another copy of this installer gets the same mutex name.
         /// </summary>
-        private static readonly string AppGuid = Assembly.GetExecutingAssembly().GetType().GUID.ToString();
+        private static readonly string AppGuid = typeof(App).GUID.ToString();
         private static Mutex _mutex;
 
         protected override void OnStartup(StartupEventArgs e)

@@ -72,9 +72,11 @@ namespace BelsaRen
             txtMessage.Text = Localization.PreparingToDownload;
             onlineBackgroundImage.Source = Config.OnlineBackground;
 
-            // GetTempFileName makes an empty temp file. The download goes to that name plus a
-            // suffix, so the .exe path is new each run.
-            _targetFile = Path.GetTempFileName() + "_NsInstaller.exe";
+            // GetTempFileName makes an empty temp file, deleted at once so none is left behind.
+            // The download goes to that name plus a suffix, so the .exe path is new each run.
+            var tempFileName = Path.GetTempFileName();
+            File.Delete(tempFileName);
+            _targetFile = tempFileName + "_NsInstaller.exe";
 
             _bgSigVerifier = new BackgroundWorker
             {
@@ -197,8 +199,8 @@ namespace BelsaRen
                 var totalSeconds = (DateTime.Now - _startedAt).TotalSeconds;
                 if (totalSeconds > 0)
                 {
-                    // Average speed since the first event, not the current rate. For example, 6 MB
-                    // after 3 s shows 2 MB/s.
+                    // Average speed since the first event of this try, not the current rate. For
+                    // example, 6 MB after 3 s shows 2 MB/s.
                     bytesPerSecondSpeed = e.ReceivedBytesSize / totalSeconds;
                 }
             }
@@ -367,9 +369,6 @@ namespace BelsaRen
                 if (!_isUserCanceled)
                 {
                     Log.Fatal("Unable to install", ex);
-                    // The download time is measured again here, so it now includes the
-                    // verification and install time.
-                    _downloadTimespan = DateTime.Now - _downloadStartTime;
                     _installTimespan = DateTime.Now - _installStartTime;
                     FinderUtils.SendInstallFailEventAsync(_downloadTimespan.TotalSeconds, _installTimespan.TotalSeconds, ex.Message);
 
@@ -581,6 +580,8 @@ namespace BelsaRen
                     break;
 
                 case ActionType.RetryDownload:
+                    _startedAt = default(DateTime);
+                    _downloadStartTime = DateTime.Now;
                     StartDownload();
                     break;
 
