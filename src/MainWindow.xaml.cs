@@ -88,7 +88,7 @@ namespace BelsaRen
             
             Log.Info($"Current version is {Assembly.GetExecutingAssembly().GetName().Version}");
             Log.Info($"Environment OSVersion is {Environment.OSVersion.Version}");
-            Log.Info($"Online installer started");
+            Log.Info("Online installer started");
          
             _downloadUrl = Config.OfferGooseDownloadLink;
 
@@ -218,7 +218,7 @@ namespace BelsaRen
         {
             if (e.Error != null)
             {
-                DisplayErrorStatus(string.Format(Localization.UnableVerifySignature));
+                DisplayErrorStatus(Localization.UnableVerifySignature);
                 Log.Warn("Unable to verify signature", e.Error);
                 FinderUtils.SendInstallFailEventAsync(_downloadTimespan.TotalSeconds,0,"Unable to verify signature.");
                 return;
@@ -235,7 +235,7 @@ namespace BelsaRen
             }
             else
             {
-                DisplayErrorStatus(string.Format(Localization.SignatureNotValid));
+                DisplayErrorStatus(Localization.SignatureNotValid);
                 Log.Warn("The downloaded file does not have a valid signature.");
                 FinderUtils.SendInstallFailEventAsync(_downloadTimespan.TotalSeconds, 0, "The downloaded file does not have a valid signature.");
                 Dispatcher.BeginInvoke(new Forms.MethodInvoker(() =>
@@ -293,8 +293,7 @@ namespace BelsaRen
             _downloader?.Dispose();
             Log.Info($"Installing: {targetPath}");
 
-            // Func<bool> only because the assignment returns a value; the result is ignored.
-            Dispatcher.BeginInvoke(new Func<bool>(() => progressBar.IsIndeterminate = true));
+            Dispatcher.BeginInvoke(new Action(() => progressBar.IsIndeterminate = true));
 
             try
             {
@@ -486,7 +485,7 @@ namespace BelsaRen
             }
             catch (Exception e)
             {
-                Log.Error($"Failed to launch OfferGooseClient", e);
+                Log.Error("Failed to launch OfferGooseClient", e);
             }
         }
 
@@ -494,7 +493,7 @@ namespace BelsaRen
         {
             Dispatcher.Invoke(new Action(() =>
             {
-                txtMessage.Foreground = txtMessage.Foreground = (Application.Current.Resources["Brushes.Error"] as Brush);;
+                txtMessage.Foreground = Application.Current.Resources["Brushes.Error"] as Brush;
                 txtMessage.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                 txtMessage.Text = errorMsg;
                 progressBar.IsIndeterminate = false;
