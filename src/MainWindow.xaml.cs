@@ -208,9 +208,9 @@ namespace BelsaRen
             Dispatcher.BeginInvoke(new Action(() => {
                 // Percentage rounded to 2 decimals, e.g. 42.3671 becomes 42.37. It is used both
                 // for the bar and the text.
-                var bytesReceived = Math.Round(e.ProgressPercentage, 2);
-                progressBar.Value = bytesReceived;
-                DisplayNormalStatus(string.Format(Localization.ProgressDownloadingText, bytesReceived, downloadSpeed));
+                var progressPercentage = Math.Round(e.ProgressPercentage, 2);
+                progressBar.Value = progressPercentage;
+                DisplayNormalStatus(string.Format(Localization.ProgressDownloadingText, progressPercentage, downloadSpeed));
             }));
         }
 
