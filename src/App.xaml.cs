@@ -194,7 +194,7 @@ namespace BelsaRen
             finally
             {
                 // Runs in finally, so the process ends even if logging or the Sentry call throws.
-                System.Environment.Exit(-1);
+                Environment.Exit(-1);
             }
         }
     }

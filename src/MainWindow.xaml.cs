@@ -259,7 +259,7 @@ namespace BelsaRen
             // Throws if the file has no embedded certificate; the exception arrives as e.Error in
             // the completion handler.
             var cert = new X509Certificate2(filePath);
-            var commonNameMatches = this.VerifyCertCommonName(cert.Subject);
+            var commonNameMatches = VerifyCertCommonName(cert.Subject);
             Log.Info("commonNameMatches = " + commonNameMatches);
 
             e.Result = winTrustResult && commonNameMatches;
@@ -494,7 +494,7 @@ namespace BelsaRen
             Dispatcher.Invoke(new Action(() =>
             {
                 txtMessage.Foreground = Application.Current.Resources["Brushes.Error"] as Brush;
-                txtMessage.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+                txtMessage.HorizontalAlignment = HorizontalAlignment.Left;
                 txtMessage.Text = errorMsg;
                 progressBar.IsIndeterminate = false;
                 progressBar.Value = progressBar.Maximum;
@@ -517,7 +517,7 @@ namespace BelsaRen
             Dispatcher.Invoke(new Action(() =>
             {
                 txtMessage.Foreground = Application.Current.Resources["Brushes.ThemeForeground"] as Brush;
-                txtMessage.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+                txtMessage.HorizontalAlignment = HorizontalAlignment.Center;
                 txtMessage.Text = message;
             }));
         }
@@ -570,7 +570,7 @@ namespace BelsaRen
 
         private void action_btn_Click(object sender, EventArgs e)
         {
-            var btn = sender as System.Windows.Controls.Button;
+            var btn = sender as Button;
             // The Tag holds the current action; if it is not set, a click does nothing.
             switch (btn.Tag)
             {
