@@ -92,12 +92,14 @@ namespace BelsaRen
          
             _downloadUrl = Config.OfferGooseDownloadLink;
 
-            _downloadStartTime = DateTime.Now;
             StartDownload();
         }
 
         private void StartDownload(bool useHttps=true)
         {
+            // Each try, the first and every retry, gets its own download time and average speed.
+            _startedAt = default(DateTime);
+            _downloadStartTime = DateTime.Now;
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 btnAction.Visibility = Visibility.Hidden;
@@ -579,8 +581,6 @@ namespace BelsaRen
                     break;
 
                 case ActionType.RetryDownload:
-                    _startedAt = default(DateTime);
-                    _downloadStartTime = DateTime.Now;
                     StartDownload();
                     break;
 
